@@ -67,18 +67,26 @@ namespace Context.Tests
             return output;
         }
 
-        /// <summary>A copy of the build output; with a format, a config that holds it and unc.</summary>
+        /// <summary>
+        /// A copy of the build output with a config that holds the format and unc, or without a
+        /// format, the shipped src/App.config (a window run from bin may have changed the built one).
+        /// </summary>
         string Install(string format = null, string unc = "0")
         {
             string dir = Path.Combine(root, Path.GetRandomFileName());
+            string config = Path.Combine(dir, "Context.exe.config");
             Directory.CreateDirectory(dir);
             foreach (string file in Directory.GetFiles(Build))
             {
                 File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
             }
-            if (format != null)
+            if (format == null)
             {
-                File.WriteAllText(Path.Combine(dir, "Context.exe.config"), "<configuration><appSettings><add key=\"FORMAT\" value=\"" + format
+                File.Copy(Path.Combine(Build, "../../../App.config"), config, true);
+            }
+            else
+            {
+                File.WriteAllText(config, "<configuration><appSettings><add key=\"FORMAT\" value=\"" + format
                     + "\" /><add key=\"NETWORKDRIVECHANGE\" value=\"" + unc + "\" /></appSettings></configuration>");
             }
             return dir;
